@@ -4,6 +4,7 @@ using ServiceRegister;
 using cyvitix.services.core.Documents;
 using CYVITIX.Service.Base.Exceptions;
 using CYVITIX.Service.Datastore.Cosmosdb.Models;
+using DatabaseProperties = CYVITIX.Service.Datastore.Cosmosdb.Models.DatabaseProperties;
 using CYVITIX.Services.Files.BlobStorage.Services;
 
 namespace CYVITIX.Service.Datastore.Cosmosdb.Services;

@@ -5,11 +5,13 @@ using ServiceRegister;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using CYVITIX.Service.Datastore.Cosmosdb.Models;
+using DatabaseProperties = CYVITIX.Service.Datastore.Cosmosdb.Models.DatabaseProperties;
 using cyvitix.services.core.Documents;
 
 namespace CYVITIX.Service.Datastore.Cosmosdb.Services

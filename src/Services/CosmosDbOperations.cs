@@ -9,6 +9,7 @@ using System.Net;
 using CYVITIX.Service.Base.Exceptions;
 using CYVITIX.Service.Base.Models;
 using CYVITIX.Service.Datastore.Cosmosdb.Models;
+using DatabaseProperties = CYVITIX.Service.Datastore.Cosmosdb.Models.DatabaseProperties;
 
 using cyvitix.services.core.Documents;
 

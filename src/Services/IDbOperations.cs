@@ -59,5 +59,5 @@ public interface IDbOperations<T> where T : IDocument
     
     Task<List<dynamic>> GetDynamicByQueryAsync(string tenantCode, string query, CancellationToken cancellationToken = default);
 
-    (string, string) SanitizeOrderBy(string orderBy, string orderDirection);
+    (string orderBy, string orderDirection) SanitizeOrderBy(string orderBy, string orderDirection);
 }
