@@ -39,13 +39,17 @@ public class ModuleTests : HostTests
             AuthKey = Convert.ToBase64String(new byte[64])
         }));
 
-        var client = dbClient.GetClient(true);
+        var bulkClient = dbClient.GetClient(true);
+        var client = dbClient.GetClient();
 
-        Assert.True(client.ClientOptions.AllowBulkExecution);
-        Assert.Equal(ConnectionMode.Direct, client.ClientOptions.ConnectionMode);
-        Assert.Equal(PortReuseMode.PrivatePortPool, client.ClientOptions.PortReuseMode);
-        Assert.Same(client, dbClient.GetClient());
+        Assert.True(bulkClient.ClientOptions.AllowBulkExecution);
         Assert.False(client.ClientOptions.AllowBulkExecution);
+        Assert.All(new[] { bulkClient, client }, shared =>
+        {
+            Assert.Equal(ConnectionMode.Direct, shared.ClientOptions.ConnectionMode);
+            Assert.Equal(PortReuseMode.PrivatePortPool, shared.ClientOptions.PortReuseMode);
+        });
+        Assert.Same(bulkClient, dbClient.GetClient(true));
     }
 
     [Theory]

@@ -18,7 +18,7 @@ public static class CallRecordDbOperationsExtensions
         string id,
         CancellationToken cancellationToken = default) {
             
-        if(string.IsNullOrEmpty(id))
+        if(string.IsNullOrEmpty(id) || id.Length < 38)
         {
             return Task.FromResult<CallRecord?>(null);
         }
@@ -44,7 +44,7 @@ public static class CallRecordDbOperationsExtensions
         string id, 
         CancellationToken cancellationToken = default) {
             
-        if(string.IsNullOrEmpty(id))
+        if(string.IsNullOrEmpty(id) || id.Length < 38)
         {
             return Task.FromResult<CallRecord?>(null);
         }

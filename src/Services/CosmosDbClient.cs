@@ -7,37 +7,40 @@ using CYVITIX.Service.Datastore.Cosmosdb.Models;
 namespace CYVITIX.Service.Datastore.Cosmosdb.Services
 {
     /// <summary>
-    /// Singleton: one CosmosClient and its connections are shared by the whole service.
+    /// Singleton: one CosmosClient for each bulk setting, with its connections, is shared by the
+    /// whole service.
     /// </summary>
     [SingletonService]
     public class CosmosDbClient : IDbClient<CosmosClient>, IDisposable
     {
         private readonly CosmosClient _client;
+        private readonly CosmosClient _bulkClient;
 
         public CosmosDbClient(IOptions<CosmosConfiguration> configurations)
         {
-            _client = new CosmosClient(configurations.Value.Endpoint, configurations.Value.AuthKey);
+            _client = CreateClient(configurations.Value, false);
+            _bulkClient = CreateClient(configurations.Value, true);
         }
 
         public void Dispose()
         {
             _client.Dispose();
+            _bulkClient.Dispose();
             GC.SuppressFinalize(this);
         }
 
         /// <summary>
-        /// Mutates the options of the single shared client on every call, so the last caller's bulk
-        /// setting wins.
+        /// A client's options are fixed when it is built, so each bulk setting has its own client.
         /// </summary>
-        public CosmosClient GetClient(bool enableBulkOperation = false)
-        {
-            _client.ClientOptions.AllowBulkExecution = enableBulkOperation;
-            // Direct mode with a private port pool is applied on every call regardless of the bulk
-            // flag.
-            _client.ClientOptions.ConnectionMode = ConnectionMode.Direct;
-            _client.ClientOptions.PortReuseMode = PortReuseMode.PrivatePortPool;
+        public CosmosClient GetClient(bool enableBulkOperation = false) => enableBulkOperation ? _bulkClient : _client;
 
-            return _client;
-        }
+        private static CosmosClient CreateClient(CosmosConfiguration configuration, bool enableBulkOperation) =>
+            new CosmosClient(configuration.Endpoint, configuration.AuthKey, new CosmosClientOptions
+            {
+                AllowBulkExecution = enableBulkOperation,
+                // Direct mode with a private port pool, whatever the bulk flag.
+                ConnectionMode = ConnectionMode.Direct,
+                PortReuseMode = PortReuseMode.PrivatePortPool
+            });
     }
 }

@@ -86,9 +86,9 @@ public class CosmosDbOperations<T> : IDbOperations<T> where T : IDocument
     public Task<T> QuerySingleAsync(string tenantCode, string query, CancellationToken cancellationToken = default,
         params QueryParameter[]? queryParams) => QuerySingleAsync(GetContainer(tenantCode), query, queryParams, cancellationToken);
 
-    public Task<List<object>> GetDynamicByQueryAsync(string query, CancellationToken cancellationToken = default) => DynamicQueryAsync(_container, query, cancellationToken);
+    public Task<List<object>?> GetDynamicByQueryAsync(string query, CancellationToken cancellationToken = default) => DynamicQueryAsync(_container, query, cancellationToken);
 
-    public Task<List<object>> GetDynamicByQueryAsync(string tenantCode, string query, CancellationToken cancellationToken = default)
+    public Task<List<object>?> GetDynamicByQueryAsync(string tenantCode, string query, CancellationToken cancellationToken = default)
         => DynamicQueryAsync(GetContainer(tenantCode), query, cancellationToken);
 
     public Task<TReadOnlyDocument> QuerySingleAsync<TReadOnlyDocument>(string query,
@@ -520,7 +520,7 @@ public class CosmosDbOperations<T> : IDbOperations<T> where T : IDocument
             var dataAccum = new List<object>();
             while (iterator.HasMoreResults)
             {
-                var response = await iterator.ReadNextAsync(CancellationToken.None).ConfigureAwait(false);
+                var response = await iterator.ReadNextAsync(cancellationToken).ConfigureAwait(false);
                 dataAccum.AddRange(response);
             }
 

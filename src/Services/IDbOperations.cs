@@ -55,9 +55,9 @@ public interface IDbOperations<T> where T : IDocument
 
     Task<T> PartialUpdateAsync(string tenantCode, T updatedItem, List<PatchOperation> patchOperations, CancellationToken cancellationToken = default);
     
-    Task<List<dynamic>> GetDynamicByQueryAsync(string query, CancellationToken cancellationToken = default);
+    Task<List<dynamic>?> GetDynamicByQueryAsync(string query, CancellationToken cancellationToken = default);
     
-    Task<List<dynamic>> GetDynamicByQueryAsync(string tenantCode, string query, CancellationToken cancellationToken = default);
+    Task<List<dynamic>?> GetDynamicByQueryAsync(string tenantCode, string query, CancellationToken cancellationToken = default);
 
     (string orderBy, string orderDirection) SanitizeOrderBy(string orderBy, string orderDirection);
 }
