@@ -17,8 +17,6 @@ public class CosmosDbAdditionalOperations<T> : IDbAdditionalOperations<T> where 
     private readonly CosmosClient _client;
     private readonly ISasTokenManagementService _sasTokenManager;
 
-    private T? doc;
-
     public CosmosDbAdditionalOperations(IOptionsSnapshot<DatabaseProperties> databaseProperties, IDbClient<CosmosClient> client, ISasTokenManagementService sasTokenManager)
     {
         _databaseProperties = databaseProperties.Value ?? throw new ArgumentNullException(nameof(databaseProperties));
@@ -76,8 +74,7 @@ public class CosmosDbAdditionalOperations<T> : IDbAdditionalOperations<T> where 
 
             if (response.StatusCode == System.Net.HttpStatusCode.Created || response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                item = response.Resource;
-                return item;
+                return response.Resource;
             }
 
             throw new Exception("There was an issue upserting the document.");

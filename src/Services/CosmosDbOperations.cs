@@ -126,7 +126,7 @@ public class CosmosDbOperations<T> : IDbOperations<T> where T : IDocument
             : "ASC";
 
         // Lower case to match the stored "id" field rather than the C# property name.
-        var sortField = "Id".ToLowerInvariant();
+        var sortField = "id";
 
         if (!string.IsNullOrEmpty(orderBy))
         {
@@ -507,7 +507,7 @@ public class CosmosDbOperations<T> : IDbOperations<T> where T : IDocument
         {
             // T needs a public parameterless constructor. The instance exists only so its
             // PartitionKey can supply the scope of the query.
-            T instance = (T)Activator.CreateInstance(typeof(T))!;
+            var instance = Activator.CreateInstance<T>();
 
             QueryRequestOptions queryRequestOptions = new QueryRequestOptions
             {
@@ -526,19 +526,7 @@ public class CosmosDbOperations<T> : IDbOperations<T> where T : IDocument
 
             return dataAccum;
         }
-        catch (AggregateException ae)
-        {
-            if (ae.InnerException is CosmosException status)
-            {
-                var statusCode = (ae.InnerException as CosmosException)!.StatusCode;
-                return null;
-            }
-            else
-            {
-                return null;
-            }
-        }
-        catch (Exception _)
+        catch (Exception)
         {
             return null;
         }

@@ -42,7 +42,7 @@ public static class TenantSettingsDbOperationsExtensions
     {
         if(string.IsNullOrEmpty(tenantCode))
         {
-            return await Task.FromResult<TenantSettings?>(null).ConfigureAwait(false);
+            return null;
         }
 
         logger.LogInformation("Attempting to get tenant settings from cache for tenant '{tenantCode}'", tenantCode);

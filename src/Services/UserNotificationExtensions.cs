@@ -21,7 +21,7 @@ public static class UserNotificationExtensions
     {
         if (string.IsNullOrEmpty(userId) || string.IsNullOrEmpty(notificationId))
         {
-            return Task.FromResult<UserNotification?>(null!);
+            return Task.FromResult<UserNotification?>(null);
         }
 
         string partition_key = "NOTIFICATION_" + userId;
@@ -92,7 +92,7 @@ public static class UserNotificationExtensions
     {
         if (string.IsNullOrEmpty(userId))
         {
-            return Task.FromResult((uint)0);
+            return Task.FromResult(0u);
         }
 
         string partition_key = "NOTIFICATION_" + userId;

@@ -55,10 +55,10 @@ public static class ClientDbOperationsExtensions
             logger.LogInformation("Client with '{clientKey}' not found in cache. Attempting to fetch data from database", cacheKey);
             client = await clientDbOperations.QuerySingleAsync(
                 IDbOperations<Client>.ClientContainerName,
-                $"SELECT * FROM c WHERE c.Type = @type AND c.ApplicationUrl = @applicationUrl OFFSET 0 LIMIT 1",
+                "SELECT * FROM c WHERE c.Type = @type AND c.ApplicationUrl = @applicationUrl OFFSET 0 LIMIT 1",
                 cancellationToken,
                 new QueryParameter("@type", typeof(Client).FullName!),
-                new QueryParameter("@applicationUrl", applicationUrl!)
+                new QueryParameter("@applicationUrl", applicationUrl)
             ).ConfigureAwait(false);
         }
 
@@ -89,7 +89,7 @@ public static class ClientDbOperationsExtensions
             logger.LogInformation("Client with tenant code '{tc}' not found in cache. Attempting to fetch data from database", tenantCode);
             client = await clientDbOperations.QuerySingleAsync(
                 IDbOperations<Client>.ClientContainerName,
-                $"SELECT * FROM c WHERE c.Type = @type AND c.TenantCode = @tenantCode OFFSET 0 LIMIT 1",
+                "SELECT * FROM c WHERE c.Type = @type AND c.TenantCode = @tenantCode OFFSET 0 LIMIT 1",
                 cancellationToken,
                 new QueryParameter("@type", typeof(Client).FullName!),
                 new QueryParameter("@tenantCode", tenantCode)
