@@ -117,7 +117,7 @@ public class CosmosDbAdditionalOperations<T> : IDbAdditionalOperations<T> where 
         var tenantDatabaseName = $"cyvitix.client.{tenantCode}";
         // This tenant code names a database directly instead of receiving the "cyvitix.client."
         // prefix.
-        if (tenantCode == "cyvitix.clientdbs")
+        if (tenantCode == IDbOperations<T>.ClientContainerName)
         {
             tenantDatabaseName = tenantCode;
         }

@@ -196,10 +196,9 @@ namespace CYVITIX.Service.Datastore.Cosmosdb.Services
 
             if (_tenantContainers.TryGetValue(tenantCode, out Container container)) return container;
 
-            var clientDbsTenantCode = "cyvitix.clientdbs";
             // One reserved tenant code maps straight to a database of the same name; every other
             // tenant gets a database named from its code.
-            var databaseName = tenantCode == clientDbsTenantCode ? clientDbsTenantCode : $"cyvitix.client.{tenantCode}";
+            var databaseName = tenantCode == IDbOperations<T>.ClientContainerName ? tenantCode : $"cyvitix.client.{tenantCode}";
 
             container = _client.GetContainer(databaseName, _databaseProperties.CollectionName);
             // The container reference is cached per tenant code for the lifetime of this instance.

@@ -549,8 +549,7 @@ public class CosmosDbOperations<T> : IDbOperations<T> where T : IDocument
         if (_tenantContainers.TryGetValue(tenantCode, out var container))
             return container;
 
-        const string clientDbs = "cyvitix.clientdbs";
-        var dbName = tenantCode == clientDbs ? clientDbs : $"cyvitix.client.{tenantCode}";
+        var dbName = tenantCode == IDbOperations<T>.ClientContainerName ? tenantCode : $"cyvitix.client.{tenantCode}";
         // GetContainer only builds a reference and does not contact the database. An unknown
         // tenant surfaces later as a NotFound on the first operation, which the query methods turn
         // into empty or default results.
