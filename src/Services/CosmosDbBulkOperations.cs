@@ -36,8 +36,7 @@ namespace CYVITIX.Service.Datastore.Cosmosdb.Services
         public CosmosDbBulkOperations(IOptionsSnapshot<DatabaseProperties> databaseProperties, IDbClient<CosmosClient> client, ILogger<CosmosDbBulkOperations<T>> logger)
         {
             _databaseProperties = databaseProperties.Value ?? throw new ArgumentNullException(nameof(databaseProperties));
-            // Asks the shared client for bulk mode; the flag is set on the one singleton client,
-            // so it affects every caller of that client.
+            // Asks for the bulk-enabled client, which is kept apart from the one other callers use.
             _client = client.GetClient(true);
             // The default container uses the configured database; tenant overloads pick a
             // per-tenant database with the same collection name.
